@@ -2,8 +2,8 @@ using System.ComponentModel;
 using System.Text.Json;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
-using TG.Agent.Common.Dtos.Cms;
-using TG.Agent.Plugins;
+using EVDEFEN.Agent.Common.Dtos.Cms;
+using EVDEFEN.Agent.Plugins;
 namespace AiSvgDesigner.Server;
 public sealed class DesignTools:IPluginToolProvider{
  private readonly IServiceProvider serviceProvider;

@@ -5,7 +5,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using System.Security.Cryptography;
 using System.Text.Json;
-using TG.Agent.Plugins;
+using EVDEFEN.Agent.Plugins;
+using EVDEFEN.Agent.Common.Exceptions;
 namespace AiSvgDesigner.Server;
 public sealed record PluginSettings(string DisplayName="AI设计svg图标/LOGO",string CallKey="generate_cms_svg",string Message="清晰、简洁、专业，准确呈现用户指定的文字与主题。");
 public sealed record ConfigurationRequest(string Revision,PluginSettings Settings);
@@ -95,7 +96,7 @@ public sealed class PluginModule:IHotPluginModule{
     var request=JsonSerializer.Deserialize<DesignRequest>(body,SettingsStore.Json)??throw new JsonException("请求无效。");
     using var scope=context.RequestServices.CreateScope();var service=scope.ServiceProvider.GetRequiredService<DesignService>();
     context.Response.ContentType=System.Net.Mime.MediaTypeNames.Application.Json;
-    await context.Response.WriteAsJsonAsync(new{status="生成成功",image=await service.GenerateAsync(request,ct)},DesignService.Json,ct);
+    await context.Response.WriteAsJsonAsync(new{status="生成成功",image=await service.GenerateAsync(request,ct)},SettingsStore.Json,ct);
    }
    else if(context.Request.Path=="/configuration")
    {
