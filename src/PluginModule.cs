@@ -93,6 +93,7 @@ public sealed class PluginModule:IHotPluginModule{
    }
    else if(context.Request.Path=="/generate")
    {
+    await context.RequestServices.GetRequiredService<PluginDeploymentContext>().RequireAdministratorAsync(ct);
     var request=JsonSerializer.Deserialize<DesignRequest>(body,SettingsStore.Json)??throw new JsonException("请求无效。");
     using var scope=context.RequestServices.CreateScope();var service=scope.ServiceProvider.GetRequiredService<DesignService>();
     context.Response.ContentType=System.Net.Mime.MediaTypeNames.Application.Json;

@@ -90,13 +90,14 @@ public sealed class PluginTests : IDisposable
     public async Task Generate_DrawsLogoAtRequestedSize_AndRejectsBadRequests()
     {
         var client = Start();
-        var (status, body) = await Post(client, Plugin + "generate", Logo);
+        Assert.Equal("需要管理员权限。", (string)(await Post(client, Plugin + "generate", Logo)).Body!["status"]!);
+        var (status, body) = await Post(client, Plugin + "generate", Logo, admin: true);
         Assert.Equal(HttpStatusCode.OK, status);
         var svg = XElement.Parse(Svg(body!["image"]!));
         Assert.Equal(("640", "320"), ((string)svg.Attribute("width")!, (string)svg.Attribute("height")!));
         Assert.Contains("星河科技", svg.Value);
         foreach (string request in new[] { Logo.Replace("left", "middle"), Logo.Replace("}", ""","backgroundImageUrl":"/media/a.png"}"""), """{"requirement":" "}""" })
-            Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, Plugin + "generate", request)).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, Plugin + "generate", request, admin: true)).Status);
     }
 
     [Fact]
@@ -110,12 +111,12 @@ public sealed class PluginTests : IDisposable
         };
         foreach (var (answer, status, message) in cases)
         {
-            var (actual, body) = await Post(Start(new Model(() => Task.FromResult(answer))), Plugin + "generate", Logo);
+            var (actual, body) = await Post(Start(new Model(() => Task.FromResult(answer))), Plugin + "generate", Logo, admin: true);
             Assert.Equal((status, message), (actual, (string)body!["status"]!));
         }
 
         string small = Answer("```xml\n" + Svg64(content: """<circle cx="32" cy="32" r="20" fill="#0c8d7c"/>""") + "\n```");
-        var resized = await Post(Start(new Model(() => Task.FromResult(small))), Plugin + "generate", Logo);
+        var resized = await Post(Start(new Model(() => Task.FromResult(small))), Plugin + "generate", Logo, admin: true);
         var svg = XElement.Parse(Svg(resized.Body!["image"]!));
         Assert.Equal(("640", "320"), ((string)svg.Attribute("width")!, (string)svg.Attribute("height")!));
     }
@@ -126,19 +127,19 @@ public sealed class PluginTests : IDisposable
         var release = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var entered = new SemaphoreSlim(0);
         var client = Start(new Model(() => { entered.Release(); return release.Task; }));
-        var held = new[] { Post(client, Plugin + "generate", Logo), Post(client, Plugin + "generate", Logo) };
+        var held = new[] { Post(client, Plugin + "generate", Logo, admin: true), Post(client, Plugin + "generate", Logo, admin: true) };
         Assert.True(await entered.WaitAsync(TimeSpan.FromSeconds(30)) && await entered.WaitAsync(TimeSpan.FromSeconds(30)));
-        Assert.Equal(HttpStatusCode.Conflict, (await Post(client, Plugin + "generate", Logo)).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await Post(client, Plugin + "generate", Logo, admin: true)).Status);
         release.SetResult(Answer(Svg64()));
         Assert.All(await Task.WhenAll(held), result => Assert.Equal(HttpStatusCode.OK, result.Status));
-        Assert.Equal(HttpStatusCode.OK, (await Post(client, Plugin + "generate", Logo)).Status);
+        Assert.Equal(HttpStatusCode.OK, (await Post(client, Plugin + "generate", Logo, admin: true)).Status);
     }
 
     [Fact]
     public async Task Save_StoresSafeSvgOnly()
     {
         var client = Start();
-        var image = (await Post(client, Plugin + "generate", Logo)).Body!["image"]!;
+        var image = (await Post(client, Plugin + "generate", Logo, admin: true)).Body!["image"]!;
         static string Save(JsonNode image) => new JsonObject { ["image"] = image.DeepClone(), ["fileName"] = "logo.svg", ["altText"] = "星河科技" }.ToJsonString();
         var (status, body) = await Post(client, Plugin + "save", Save(image), admin: true);
         Assert.Equal(HttpStatusCode.OK, status);
