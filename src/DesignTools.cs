@@ -8,7 +8,7 @@ namespace AiSvgDesigner.Server;
 public sealed class DesignTools:IPluginToolProvider{
  private readonly IServiceProvider serviceProvider;
  public DesignTools(IServiceProvider services)=>serviceProvider=services;
- public string FeatureId=>"ai-svg-designer.main";
+ public string FeatureId=>PluginIdentity.Feature;
  public IEnumerable<AIFunction> GetTools()=>[AIFunctionFactory.Create(async(
   [Description("设计要求，准确指定文字原文、风格，最多 4000 字。")] string requirement,
   [Description("输出文件名，不含路径。")] string fileName,
@@ -26,5 +26,5 @@ public sealed class DesignTools:IPluginToolProvider{
     textPlacement,designKind),ct),fileName,altText),ct);
   return JsonSerializer.Serialize(new{
    media.Id,media.Url,media.OriginalUrl,media.FileName,media.ContentType,media.Length,width,height},SettingsStore.Json);
- },"generate_cms_svg","无需底图，按要求设计安全的原创 SVG 图标或 LOGO，保存媒体库。返回 id/url/fileName/contentType/length/width/height；不调用位图生图、不修改网站 Logo 配置。")];
+ },PluginIdentity.Tool,"无需底图，按要求设计安全的原创 SVG 图标或 LOGO，保存媒体库。返回 id/url/fileName/contentType/length/width/height；不调用位图生图、不修改网站 Logo 配置。")];
 }

@@ -54,8 +54,8 @@ public sealed class SettingsStore:IDisposable{
  public void Dispose()=>gate.Dispose();
 }
 public sealed class PluginModule:IHotPluginModule{
- public PluginDescriptor Descriptor=>new("ai-svg-designer","AI设计svg图标/LOGO","1.0.7","","",[new(
-  "ai-svg-designer.main","AI设计svg图标/LOGO",[],true)],[]);
+ public PluginDescriptor Descriptor=>new(PluginIdentity.Id,PluginIdentity.Name,PluginIdentity.Version,"","",[new(
+  PluginIdentity.Feature,PluginIdentity.Name,[],true)],[]);
  public void ConfigureServices(IServiceCollection services,IConfiguration configuration){
   services.AddSingleton<SettingsStore>();services.AddSingleton<DesignGate>();
   services.AddScoped<DesignService>();services.AddScoped<IPluginToolProvider,DesignTools>();
