@@ -84,8 +84,7 @@ public sealed class DesignService
             // The five-minute limit covers the settings read and the model call. Because the
             // source is linked, caller cancellation still applies.
             timeout.CancelAfter(TimeSpan.FromMinutes(5));
-            var prompts = await _settings.ReadAsync(timeout.Token);
-            var prompt = prompts.Settings.Message;
+            var prompt = (await _settings.ReadAsync(timeout.Token)).Settings.Message;
             // These checks sit inside the try so the finally still releases the slot.
             if (request.BackgroundImageUrl != null || request.ProductImageUrl != null || request.DesignKind is not ("logo" or "icon"))
                 throw new ArgumentException("SVG 无需底图，类型为 icon 或 logo。");

@@ -109,12 +109,10 @@ public sealed class PluginModule:IHotPluginModule{
    {
     var request=JsonSerializer.Deserialize<SimulationRequest>(body,SettingsStore.Json)??throw new JsonException("请求无效。");
     using var scope=context.RequestServices.CreateScope();
-    var reference=await scope.ServiceProvider.GetRequiredService<SettingsStore>().ReadAsync(ct);
-    var settings=reference.Settings;
+    var settings=(await scope.ServiceProvider.GetRequiredService<SettingsStore>().ReadAsync(ct)).Settings;
     if(request.CallKey!=settings.CallKey)throw new ArgumentException("模拟需使用当前已保存的英文调用标识。");
-    string type="SVG 图标";
     string image=string.IsNullOrWhiteSpace(request.Image)?"无真实底图，使用确定性程序底图":new string('产',Math.Min(request.Image.Length,12))+"（模型可推断具体类别）";
-    string message=JsonSerializer.Serialize(new{主题文字信息=request.Text,设计类型=type,素材信息=image},SettingsStore.Json);
+    string message=JsonSerializer.Serialize(new{主题文字信息=request.Text,设计类型="SVG 图标",素材信息=image},SettingsStore.Json);
     context.Response.ContentType=System.Net.Mime.MediaTypeNames.Application.Json;
     await context.Response.WriteAsJsonAsync(new{status="模拟完成",message},ct);
    }
