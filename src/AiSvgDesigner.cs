@@ -62,7 +62,7 @@ public sealed class DesignService
         _host = host; _gate = gate; _settings = settings;
     }
 
-    public static Task CheckAsync(CancellationToken ct)
+    public static Task ThrowIfCancelledAsync(CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
         return Task.CompletedTask;
@@ -70,7 +70,7 @@ public sealed class DesignService
 
     public async Task<DesignResult> GenerateAsync(DesignRequest request, CancellationToken ct)
     {
-        await CheckAsync(ct);
+        await ThrowIfCancelledAsync(ct);
         if (string.IsNullOrWhiteSpace(request.Requirement) || request.Requirement.Length > 4000 ||
             request.Width is < 32 or > 4096 || request.Height is < 32 or > 2160)
             throw new ArgumentException("请填写设计要求（最多 4000 字）及有效尺寸（32-4096 × 32-2160）。");
@@ -135,7 +135,7 @@ public sealed class DesignService
             // returned.
             svg = SafeSvg.Validate(document.ToString(SaveOptions.DisableFormatting));
             // A cancellation arriving during validation discards the finished result.
-            await CheckAsync(timeout.Token);
+            await ThrowIfCancelledAsync(timeout.Token);
             return new DesignResult(Convert.ToBase64String(Encoding.UTF8.GetBytes(svg)),
                 "image/svg+xml", request.Width, request.Height);
         }
@@ -144,7 +144,7 @@ public sealed class DesignService
 
     public async Task<CmsMediaDto> SaveAsync(SaveRequest request, CancellationToken ct)
     {
-        await CheckAsync(ct);
+        await ThrowIfCancelledAsync(ct);
         // The limit counts Base64 characters. 29 × 1024 × 1024 = 30,408,704 characters, which
         // decode to at most 22,806,528 bytes. Invalid Base64 throws FormatException when decoded.
         if (request.Image == null || request.Image.ImageBase64 == null || request.Image.ImageBase64.Length > 29 * 1024 * 1024)
